@@ -1,0 +1,88 @@
+using System.ComponentModel;
+using BRAVANIA.Core.Abstractions;
+using BRAVANIA.Flow.Abstractions;
+using BRAVANIA.Flow.Abstractions.Metadata;
+using BRAVANIA.Flow.Models;
+using BRAVANIA.Plugin.SDK.Registration;
+using BRAVANIA.Variable.Abstractions;
+
+namespace Plugin.FlowNodes.Comm.Nodes
+{
+    /// <summary>
+    /// Transient; each instance keeps its own send list.
+    /// </summary>
+    [Transient]
+    [FlowNode("SerialSend", FlowNodeGroup.Communication, "COM发送", Icon = "Send", IconAsset = "ImgSetVar.png")]
+    public class SerialSendNode : FlowNodeBase
+    {
+        [Param(Label = "通道 Key", Kind = ParamKind.Choice, OptionsProvider = "CommChannel", Group = "连接", Order = 0, Description = "从通讯配置界面选择的稳定通道 Key")]
+        public string ChannelKey { get; set; } = string.Empty;
+
+        [Param(Label = "发送项", Group = "数据", Order = 1, Description = "批量发送项列表")]
+        public List<CommWriteBindingItem> SendItems { get; set; } = new();
+
+        private readonly ICommNodeService? _commNodeService;
+        private readonly IVariableService? _variableService;
+        public SerialSendNode(ILogService? logger = null, ICommNodeService? commNodeService = null, IVariableService? variableService = null) : base(logger)
+        {
+            Name = "COM发送";
+            _commNodeService = commNodeService;
+            _variableService = variableService;
+        }
+
+        public override Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        {
+            if (string.IsNullOrWhiteSpace(ChannelKey))
+            {
+                return Task.FromResult(Failure("串口通道不能为空"));
+            }
+
+            // Which items are usable is decided by the helper; if none remain, the node fails
+            // before it checks the service.
+            var items = CommNodePayloadHelper.UsableSendItems(SendItems);
+            if (items.Count == 0)
+            {
+                return Task.FromResult(Failure("串口发送项不能为空"));
+            }
+
+            Logger?.Debug($"串口发送: {ChannelKey}, 数量={items.Count}");
+            if (_commNodeService == null)
+            {
+                Logger?.Error("串口发送失败：通讯服务未启动", null);
+                return Task.FromResult(Failure("串口发送未执行：通讯服务未启动，报文未发出。"));
+            }
+
+            try
+            {
+                foreach (var item in items)
+                {
+                    // The value is converted first and then framed with the item's own delimiters,
+                    // so the delimiters follow the item's encoding and hex setting.
+                    var rawValue = CommNodePayloadHelper.ResolveSendValue(context, item.Source, item.Address, _variableService, "串口");
+                    var payload = CommNodePayloadHelper.ConvertValue(item.Encoding, item.IsHex, rawValue);
+                    payload = CommNodePayloadHelper.ApplyDelimiters(payload, item.StartDelimiter, item.EndDelimiter, item.Encoding, item.IsHex);
+                    // Items are written in order; an exception stops the loop with earlier items
+                    // already sent.
+                    _commNodeService.Write(ChannelKey, new BRAVANIA.Flow.Abstractions.CommWriteItemDef
+                    {
+                        Address = item.Address,
+                        DataType = item.DataType,
+                        Encoding = item.Encoding,
+                        IsHex = item.IsHex
+                    }, payload, ct);
+                }
+
+                return Task.FromResult(Success());
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Logger?.Error("串口发送失败: " + ex.Message, null);
+                return Task.FromResult(Failure(ex.Message));
+            }
+        }
+    }
+}
