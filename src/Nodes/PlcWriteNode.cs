@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Variable.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Abstractions;
 
 namespace Plugin.FlowNodes.Comm.Nodes
 {
@@ -32,7 +32,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             _variableService = variableService;
         }
 
-        public override Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        public override Task<FlowNodeResult> ExecuteAsync(SDM.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(ChannelKey))
             {
@@ -64,7 +64,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
                 {
                     var rawValue = CommNodePayloadHelper.ResolveSendValue(context, item.Source, item.Address, _variableService, "PLC");
                     var value = ConvertValue(item.DataType, rawValue);
-                    _plcNodeService.Write(ChannelKey, new BRAVANIA.Flow.Abstractions.PlcWriteItemDef
+                    _plcNodeService.Write(ChannelKey, new SDM.Flow.Abstractions.PlcWriteItemDef
                     {
                         Address = item.Address,
                         DataType = item.DataType,

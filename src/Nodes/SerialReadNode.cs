@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Variable.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Abstractions;
 
 namespace Plugin.FlowNodes.Comm.Nodes
 {
@@ -32,7 +32,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             _variableService = variableService;
         }
 
-        public override async Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        public override async Task<FlowNodeResult> ExecuteAsync(SDM.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(ChannelKey))
             {
@@ -61,7 +61,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
                 {
                     // The read runs on the thread pool so that the delay below can enforce the
                     // time limit even when Read blocks. The same TimeoutMs is also passed to Read.
-                    var receiveTask = Task.Run(() => _commNodeService.Read(ChannelKey, new BRAVANIA.Flow.Abstractions.CommReadItemDef
+                    var receiveTask = Task.Run(() => _commNodeService.Read(ChannelKey, new SDM.Flow.Abstractions.CommReadItemDef
                     {
                         Address = item.Address,
                         DataType = item.DataType,
@@ -106,7 +106,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             }
         }
 
-        private void ApplyReadTargets(BRAVANIA.Flow.Abstractions.IFlowContext context, CommReadBindingItem item, object? value)
+        private void ApplyReadTargets(SDM.Flow.Abstractions.IFlowContext context, CommReadBindingItem item, object? value)
         {
             CommReadTargetWriter.Apply(context, _variableService, item.Address, item.Target, "串口", string.Empty, value, "通讯");
         }

@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Variable.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Abstractions;
 
 namespace Plugin.FlowNodes.Comm.Nodes
 {
@@ -30,7 +30,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             _variableService = variableService;
         }
 
-        public override Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        public override Task<FlowNodeResult> ExecuteAsync(SDM.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(ChannelKey))
             {
@@ -63,7 +63,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
                     payload = CommNodePayloadHelper.ApplyDelimiters(payload, item.StartDelimiter, item.EndDelimiter, item.Encoding, item.IsHex);
                     // Items are written in order; an exception stops the loop with earlier items
                     // already sent.
-                    _commNodeService.Write(ChannelKey, new BRAVANIA.Flow.Abstractions.CommWriteItemDef
+                    _commNodeService.Write(ChannelKey, new SDM.Flow.Abstractions.CommWriteItemDef
                     {
                         Address = item.Address,
                         DataType = item.DataType,

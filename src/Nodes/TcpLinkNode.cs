@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Variable.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Abstractions;
 
 namespace Plugin.FlowNodes.Comm.Nodes
 {
@@ -31,7 +31,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             _commService = commService;
         }
 
-        public override async Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        public override async Task<FlowNodeResult> ExecuteAsync(SDM.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(ChannelKey))
             {

@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Variable.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Abstractions;
 
 namespace Plugin.FlowNodes.Comm.Nodes
 {
@@ -23,10 +23,6 @@ namespace Plugin.FlowNodes.Comm.Nodes
         [Param(Label = "超时", Group = "时间", Order = 2), ParamRange(0, 3_600_000, Step = 100, Unit = "ms")]
         public int TimeoutMs { get; set; } = 5000;
 
-        /// <summary>
-        /// This node-level flag is not used in ExecuteAsync; each read passes item.LoopWait
-        /// instead.
-        /// </summary>
         [Param(Label = "循环等待", Group = "模式", Order = 3, Description = "是否循环等待直到收到数据")]
         public bool LoopWait { get; set; } = false;
 
@@ -39,7 +35,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             _variableService = variableService;
         }
 
-        public override async Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        public override async Task<FlowNodeResult> ExecuteAsync(SDM.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(ChannelKey))
             {
@@ -66,14 +62,14 @@ namespace Plugin.FlowNodes.Comm.Nodes
                 {
                     // The read runs on the thread pool so that the delay below can enforce the
                     // time limit even when Read blocks. The same TimeoutMs is also passed to Read.
-                    var receiveTask = Task.Run(() => _commNodeService.Read(ChannelKey, new BRAVANIA.Flow.Abstractions.CommReadItemDef
+                    var receiveTask = Task.Run(() => _commNodeService.Read(ChannelKey, new SDM.Flow.Abstractions.CommReadItemDef
                     {
                         Address = item.Address,
                         DataType = item.DataType,
                         Length = item.Length,
                         Encoding = item.Encoding,
                         IsHex = item.IsHex
-                    }, item.StartDelimiter, item.EndDelimiter, item.LoopWait, TimeoutMs, ct), ct);
+                    }, item.StartDelimiter, item.EndDelimiter, item.LoopWait || LoopWait, TimeoutMs, ct), ct);
                     // The timeout applies to each item: four items with 5000 ms may wait up to
                     // 20000 ms in total.
                     var timeoutTask = Task.Delay(TimeoutMs, ct);
@@ -109,7 +105,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             }
         }
 
-        private void ApplyReadTargets(BRAVANIA.Flow.Abstractions.IFlowContext context, CommReadBindingItem item, object? value)
+        private void ApplyReadTargets(SDM.Flow.Abstractions.IFlowContext context, CommReadBindingItem item, object? value)
         {
             CommReadTargetWriter.Apply(context, _variableService, item.Address, item.Target, "TCP", string.Empty, value, "通讯");
         }

@@ -1,10 +1,10 @@
 using System.ComponentModel;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Variable.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Abstractions;
 
 namespace Plugin.FlowNodes.Comm.Nodes
 {
@@ -22,8 +22,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
         public List<CommWriteBindingItem> SendItems { get; set; } = new();
 
         /// <summary>
-        /// StartDelimiter and EndDelimiter here are not used in ExecuteAsync; framing takes each
-        /// item's own delimiters.
+        /// Used for an item with no delimiter of its own.
         /// </summary>
         [Param(Label = "起始符", Group = "数据", Order = 2, Description = "报文起始分隔符")]
         public string StartDelimiter { get; set; } = string.Empty;
@@ -40,7 +39,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             _variableService = variableService;
         }
 
-        public override Task<FlowNodeResult> ExecuteAsync(BRAVANIA.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
+        public override Task<FlowNodeResult> ExecuteAsync(SDM.Flow.Abstractions.IFlowContext context, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(ChannelKey))
             {
@@ -67,13 +66,14 @@ namespace Plugin.FlowNodes.Comm.Nodes
                 foreach (var item in items)
                 {
                     var rawValue = CommNodePayloadHelper.ResolveSendValue(context, item.Source, item.Address, _variableService, "TCP");
-                    // The value is encoded first and then framed with the item's delimiters in the
-                    // same encoding and hex setting.
+                    // The value is encoded first and then framed with the item's delimiters, else the
+                    // node's, in the same encoding and hex setting.
                     var payload = CommNodePayloadHelper.ConvertValue(item.Encoding, item.IsHex, rawValue);
-                    payload = CommNodePayloadHelper.ApplyDelimiters(payload, item.StartDelimiter, item.EndDelimiter, item.Encoding, item.IsHex);
+                    payload = CommNodePayloadHelper.ApplyDelimiters(payload, string.IsNullOrEmpty(item.StartDelimiter) ? StartDelimiter : item.StartDelimiter,
+                        string.IsNullOrEmpty(item.EndDelimiter) ? EndDelimiter : item.EndDelimiter, item.Encoding, item.IsHex);
                     // Items are written in order; an exception stops the loop with earlier items
                     // already sent.
-                    _commNodeService.Write(ChannelKey, new BRAVANIA.Flow.Abstractions.CommWriteItemDef
+                    _commNodeService.Write(ChannelKey, new SDM.Flow.Abstractions.CommWriteItemDef
                     {
                         Address = item.Address,
                         DataType = item.DataType,

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Plugin.FlowNodes.Comm.Nodes;
 using SDM.Core.Abstractions;
 using SDM.Flow.Abstractions;
 using SDM.Plugin.SDK.Registration;
