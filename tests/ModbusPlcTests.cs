@@ -8,21 +8,21 @@ namespace Plugin.FlowNodes.Comm.Tests;
 public class ModbusPlcTests
 {
 
-    private static SDM.Host.FlowHost OpenHost(string id, string key)
+    private static async Task<SDM.Host.FlowHost> OpenHost(string id, string key)
     {
         var host = Create(("mb", "modbus-tcp://localhost:502"), ("rtu", "modbus-rtu:///dev/ttyS0?baud=9600"), ("plc", "plc://localhost:102"));
         host.Variables.Define("Line/Speed", "速度", 120);
         host.Variables.Define("Line/Count", "计数", 0);
         host.Variables.Define("System/Version", "版本", "1.0", VarAccess.ReadOnly);
         host.Context.SetVariable("temperature", "36.5");
-        Assert.True(host.Run<FlowNodeBase>(id, n => n.GetType().GetProperty("ChannelKey")!.SetValue(n, key)).Result.IsSuccess);
+        Assert.True((await host.Run<FlowNodeBase>(id, n => n.GetType().GetProperty("ChannelKey")!.SetValue(n, key))).IsSuccess);
         return host;
     }
 
     [Fact]
     public async Task ModbusTcpLink_OpensAndCloses_AndRefusesAnotherProtocol()
     {
-        var host = OpenHost("ModbusTcpLink", "mb");
+        var host = await OpenHost("ModbusTcpLink", "mb");
         Assert.True(host.IsConnected("mb"));
         Assert.True((await host.Run<ModbusTcpLinkNode>("ModbusTcpLink", n => { n.ChannelKey = "mb"; n.Mode = "Close"; })).IsSuccess);
         Assert.False(host.IsConnected("mb"));
@@ -34,7 +34,7 @@ public class ModbusPlcTests
     [Fact]
     public async Task ModbusRtuLink_ReconnectsAnOpenChannel()
     {
-        var host = OpenHost("ModbusRtuLink", "rtu");
+        var host = await OpenHost("ModbusRtuLink", "rtu");
         var result = await host.Run<ModbusRtuLinkNode>("ModbusRtuLink", n => { n.ChannelKey = "rtu"; n.ReconnectIfConnected = true; });
         Assert.True(result.IsSuccess, result.Message);
         Assert.True(host.IsConnected("rtu"));
@@ -43,7 +43,7 @@ public class ModbusPlcTests
     [Fact]
     public async Task ModbusWriteThenRead_TypedAndByteItems_IntoGlobalAndFlowVariables()
     {
-        var host = OpenHost("ModbusTcpLink", "mb");
+        var host = await OpenHost("ModbusTcpLink", "mb");
         var written = await host.Run<ModbusWriteNode>("ModbusWrite", n =>
         {
             n.ChannelKey = "mb";
@@ -79,7 +79,7 @@ public class ModbusPlcTests
     [Fact]
     public async Task ModbusNodes_SkipBlankAddresses_AndFailWithNoItemOrNoService()
     {
-        var host = OpenHost("ModbusTcpLink", "mb");
+        var host = await OpenHost("ModbusTcpLink", "mb");
         var written = await host.Run<ModbusWriteNode>("ModbusWrite", n => { n.ChannelKey = "mb"; n.WriteItems = [new() { Address = " ", Source = Literal("x") }, new() { Address = "5", FunctionCode = 6, DataType = "Int", Source = Literal(7) }]; });
         Assert.True(written.IsSuccess, written.Message);
         var read = await host.Run<ModbusReadNode>("ModbusRead", n => { n.ChannelKey = "mb"; n.ReadItems = [new() { Address = "" }, new() { Address = "5", FunctionCode = 3, DataType = "Int", Target = Flow("v") }]; });
@@ -95,7 +95,7 @@ public class ModbusPlcTests
     [Fact]
     public async Task PlcConnect_OpensCloses_AndReconnectsAnOpenChannel()
     {
-        var host = OpenHost("PlcConnect", "plc");
+        var host = await OpenHost("PlcConnect", "plc");
         var plc = host.Resolve<IPlcNodeService>();
         Assert.True(plc.IsConnected("plc"));
         Assert.True((await host.Run<PlcConnectNode>("PlcConnect", n => { n.ChannelKey = "plc"; n.ReconnectIfConnected = true; })).IsSuccess);
@@ -107,7 +107,7 @@ public class ModbusPlcTests
     [Fact]
     public async Task PlcWriteThenRead_FromLiteralFlowAndGlobal_IntoGlobalAndFlowVariables()
     {
-        var host = OpenHost("PlcConnect", "plc");
+        var host = await OpenHost("PlcConnect", "plc");
         var written = await host.Run<PlcWriteNode>("PlcWrite", n =>
         {
             n.ChannelKey = "plc";
@@ -141,7 +141,7 @@ public class ModbusPlcTests
     [Fact]
     public async Task PlcNodes_FailWithNoServiceEmptyKeyOrBlankAddresses_AndWriteUnparsedTextAsZero()
     {
-        var host = OpenHost("PlcConnect", "plc");
+        var host = await OpenHost("PlcConnect", "plc");
         Assert.Equal("PLC 未动作：PLC 通讯未启动，命令未下发。", (await host.RunAsync(new PlcConnectNode())).Message);
         Assert.Equal("PLC 通道不能为空", (await host.Run<PlcWriteNode>("PlcWrite", n => { })).Message);
         Assert.Equal("PLC 读取项不能为空", (await host.Run<PlcReadNode>("PlcRead", n => { n.ChannelKey = "plc"; n.ReadItems = [new() { Address = " " }]; })).Message);
