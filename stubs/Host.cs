@@ -78,18 +78,18 @@ namespace SDM.Host
     /// </summary>
     public sealed class FlowHost
     {
-        private readonly Assembly[] _plugins;
+        private readonly Type[] _pluginTypes;
 
         public FlowHost(IReadOnlyList<CommChannelDefinition> channels, params Assembly[] plugins)
         {
-            _plugins = plugins;
+            _pluginTypes = plugins.SelectMany(assembly => assembly.GetTypes()).ToArray();
             Container.Services
                 .AddSingleton<ILogService>(new ConsoleLogService())
                 .AddSingleton<IVariableService>(Variables)
                 .AddSingleton<ICommService>(new CommService(channels))
                 .AddSingleton<IPlcNodeService>(new PlcService(channels));
 
-            var modules = plugins.SelectMany(assembly => assembly.GetTypes())
+            var modules = _pluginTypes
                 .Where(type => type.IsDefined(typeof(AutoRegisterAttribute)) && typeof(IModule).IsAssignableFrom(type))
                 .Select(type => (IModule)Activator.CreateInstance(type)!)
                 .ToList();
@@ -107,8 +107,7 @@ namespace SDM.Host
 
         public FlowNodeBase CreateNode(string id)
         {
-            var type = _plugins.SelectMany(assembly => assembly.GetTypes())
-                .FirstOrDefault(t => t.GetCustomAttribute<FlowNodeAttribute>()?.Id == id)
+            var type = _pluginTypes.FirstOrDefault(t => t.GetCustomAttribute<FlowNodeAttribute>()?.Id == id)
                 ?? throw new KeyNotFoundException("未知节点: " + id);
             return (FlowNodeBase)Container.Resolve(type);
         }
