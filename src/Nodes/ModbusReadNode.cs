@@ -107,6 +107,7 @@ public class ModbusReadNode : FlowNodeBase
             // so downstream nodes see a different shape depending on item count.
             return Task.FromResult(Success(results.Count == 1 ? results[0] : results, "Out"));
         }
+        catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             Logger?.Error("Modbus读取失败: " + ex.Message);

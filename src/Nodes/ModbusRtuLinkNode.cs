@@ -89,6 +89,7 @@ public class ModbusRtuLinkNode : FlowNodeBase
 
             return Success();
         }
+        catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             Logger?.Error("ModbusRTU连接失败: " + ex.Message);

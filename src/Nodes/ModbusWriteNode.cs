@@ -87,6 +87,7 @@ public class ModbusWriteNode : FlowNodeBase
 
             return Task.FromResult(Success());
         }
+        catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             Logger?.Error("Modbus写入失败: " + ex.Message);

@@ -416,9 +416,11 @@ namespace Plugin.FlowNodes.Comm.Services
                 var def = channels.FirstOrDefault(c => string.Equals(c.Key, channelName, StringComparison.OrdinalIgnoreCase));
                 return def != null ? GetProtocolFromConnectionString(def.ConnectionString) : "unknown";
             }
-            catch
+            catch (Exception ex)
             {
-                return "unknown";
+                // A failed lookup must not send a Modbus channel down the raw stream path.
+                _logger?.Error($"读取通道定义失败: {channelName}", ex);
+                throw;
             }
         }
 
