@@ -70,8 +70,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             if (isHex)
                 return HexStringToBytes(text);
 
-            var resolvedEncoding = ResolveEncoding(encoding);
-            return resolvedEncoding.GetBytes(text);
+            return ResolveEncoding(encoding).GetBytes(text);
         }
 
         public static byte[] ApplyDelimiters(byte[] payload, string startDelimiter, string endDelimiter, string encoding, bool isHex)
@@ -147,8 +146,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             if (isHex)
                 return BitConverter.ToString(data).Replace("-", "");
 
-            var resolvedEncoding = ResolveEncoding(encoding);
-            return resolvedEncoding.GetString(data);
+            return ResolveEncoding(encoding).GetString(data);
         }
     }
 

@@ -78,10 +78,9 @@ public class ModbusTcpLinkNode : FlowNodeBase
                     return Failure($"通道类型错误: {ChannelKey} 不是 Modbus TCP 通道");
 
                 // 已连接检测：避免重复连接
-                bool isConnected = channel.IsConnected;
                 // An existing connection is left as is unless ReconnectIfConnected is set, in
                 // which case it is torn down before reconnecting.
-                if (!isConnected)
+                if (!channel.IsConnected)
                 {
                     await channel.ConnectAsync(ct);
                 }

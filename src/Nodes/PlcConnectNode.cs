@@ -59,10 +59,9 @@ public class PlcConnectNode : FlowNodeBase
             if (Mode == "Open")
             {
                 // 已连接检测：避免重复连接
-                bool isConnected = _plcNodeService.IsConnected(ChannelKey);
                 // An existing connection is left as is unless ReconnectIfConnected is set, in
                 // which case it is torn down before reconnecting.
-                if (!isConnected)
+                if (!_plcNodeService.IsConnected(ChannelKey))
                 {
                     // These calls pass default instead of ct, so cancelling the flow does not
                     // interrupt connect or disconnect.

@@ -41,8 +41,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
 
             // Unlike the send nodes, items are not filtered here, so an item with a blank address
             // is still read.
-            var items = ReadItems;
-            if (items.Count == 0)
+            if (ReadItems.Count == 0)
             {
                 return Failure("串口读取项不能为空");
             }
@@ -57,7 +56,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             try
             {
                 var results = new List<object?>();
-                foreach (var item in items)
+                foreach (var item in ReadItems)
                 {
                     // The read runs on the thread pool so that the delay below can enforce the
                     // time limit even when Read blocks. The same TimeoutMs is also passed to Read.

@@ -42,8 +42,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
                 return Failure("TCP通道不能为空");
             }
 
-            var items = ReadItems;
-            if (items.Count == 0)
+            if (ReadItems.Count == 0)
             {
                 return Failure("TCP读取项不能为空");
             }
@@ -58,7 +57,7 @@ namespace Plugin.FlowNodes.Comm.Nodes
             try
             {
                 var results = new List<object?>();
-                foreach (var item in items)
+                foreach (var item in ReadItems)
                 {
                     // The read runs on the thread pool so that the delay below can enforce the
                     // time limit even when Read blocks. The same TimeoutMs is also passed to Read.

@@ -132,8 +132,7 @@ namespace Plugin.FlowNodes.Comm.Services
 
                 // This blocks on the async receive, so calling it from a thread with a
                 // single-threaded synchronization context can deadlock.
-                var result = _commService.ReceiveAsync(channelName, ct).GetAwaiter().GetResult();
-                return result;
+                return _commService.ReceiveAsync(channelName, ct).GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
@@ -221,12 +220,10 @@ namespace Plugin.FlowNodes.Comm.Services
         /// </summary>
         private byte[] ModbusRead(string channelName, CommReadItemDef item)
         {
-            var address = item.Address;
             // Zero or negative lengths are read as a single element.
             var quantity = item.Length > 0 ? item.Length : 1; // 位数量或 16位寄存器数
 
-            var result = _commService.ReadModbus(channelName, address, quantity);
-            return result;
+            return _commService.ReadModbus(channelName, item.Address, quantity);
         }
 
         /// <summary>
@@ -235,9 +232,8 @@ namespace Plugin.FlowNodes.Comm.Services
         public object? ReadModbusTyped(string channelName, CommReadItemDef item, CancellationToken ct = default)
         {
             ct.ThrowIfCancellationRequested();
-            var address = item.Address;
             var quantity = item.Length > 0 ? item.Length : 1;
-            var typed = _commService.ReadModbusTyped(channelName, address, item.DataType, quantity);
+            var typed = _commService.ReadModbusTyped(channelName, item.Address, item.DataType, quantity);
             ct.ThrowIfCancellationRequested();
             return typed;
         }
@@ -247,21 +243,18 @@ namespace Plugin.FlowNodes.Comm.Services
         /// </summary>
         private void ModbusWrite(string channelName, CommWriteItemDef item, byte[] value)
         {
-            var address = item.Address;
-
             // The IsHex flag or a "String" data type sends the bytes unchanged. Every other type
             // is decoded as UTF-8 text and parsed by the typed writer, so the bytes must be UTF-8
             // text of the value.
             if (item.IsHex || item.DataType == "String")
             {
                 // Hex 模式或字符串类型：直接调用字节流接口
-                _commService.WriteModbus(channelName, address, value);
+                _commService.WriteModbus(channelName, item.Address, value);
             }
             else
             {
                 // 标量类型写入：把 byte[] 转回字符串再调用带类型写入
-                var str = Encoding.UTF8.GetString(value);
-                _commService.WriteModbusTyped(channelName, address, item.DataType, str);
+                _commService.WriteModbusTyped(channelName, item.Address, item.DataType, Encoding.UTF8.GetString(value));
             }
         }
 
